@@ -478,7 +478,7 @@ namespace FiscalHost
                             FiscalWorkerCore.Instance.SetStateUI(fr.Number, msg);
 
                             // Проверка наличия 137 ошибки
-                            if ((task.FiscalState == FiscalState.FailureNotExtended) &&
+                            if ((task.FiscalState == FiscalState.Other) &&
                                 (task.PrinterState == PrinterState.Ok) &&
                                 ((task.KkmError == 137) || (task.KkmError == 155)))
                             {
@@ -495,8 +495,8 @@ namespace FiscalHost
                             // ФР не на связи
                             fiscalInfo[i].SerialNumber = 0;
                             fiscalInfo[i].Name = String.Empty;
-                            fiscalInfo[i].PrinterState = (int)PrinterState.Failure;
-                            fiscalInfo[i].FiscalState = (int)FiscalState.FailureNotExtended;
+                            fiscalInfo[i].PrinterState = (int)PrinterState.Other;
+                            fiscalInfo[i].FiscalState = (int)FiscalState.Other;
                         }
 
                         // Если хотябы у одного фиск-регистратора все хорошо
@@ -752,15 +752,15 @@ namespace FiscalHost
                 {
                     message = "Закончилась бумага";
                 }
-                else if (task.PrinterState == PrinterState.Jam)
+                else if (task.PrinterState == PrinterState.PaperJam)
                 {
                     message = "Зажевана бумага";
                 }
                 else
                 {
-                    if (task.FiscalState == FiscalState.ShiftOverdue)
+                    if (task.FiscalState == FiscalState.NotClosedSession)
                         message = "Смена превысила 24 часа";
-                    else if (task.FiscalState == FiscalState.OpenDocument)
+                    else if (task.FiscalState == FiscalState.NotClosedCheck)
                         message = "Открытый чек в ККМ";
                     else
                         message = "Другая фискальная ошибка";

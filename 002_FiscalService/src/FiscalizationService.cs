@@ -84,7 +84,7 @@ namespace FiscalService
             #region регистрация факта отправки платежа в БД
 
             long paymentId = -1;
-            if (db.PaymentAccept(TerminalId, Transaction, DateTime.Now, Sum, ref paymentId))
+            if (db.PaymentAccept(TerminalId, Transaction, DateTime.Now, Sum, out paymentId))
             {
                 msg = string.Format("2. Платеж (Terminal={0}; Tran={1}) успешно добавлен в БД", TerminalId, Transaction);
             }
@@ -125,7 +125,7 @@ namespace FiscalService
             #region если задание было отменено или завершилось с ошибкой
 
             // Cancellation is checked before HasError, so a cancelled task reports code 100 and
-            // Discarded even if it also carries an error.
+            // Canceled even if it also carries an error.
             if (fpo.HasError || fpo.IsCancelled)
             {
                 FiscalPaymentState state;
@@ -134,7 +134,7 @@ namespace FiscalService
 
                 if (fpo.IsCancelled)
                 {
-                    state = FiscalPaymentState.Discarded;
+                    state = FiscalPaymentState.Canceled;
                     errorCode = 100;
                     msg = string.Format("Платеж (Terminal={0}; Tran={1}) отменен по сигналу", TerminalId, Transaction);
                 }
@@ -176,7 +176,7 @@ namespace FiscalService
             {
                 // errorCode is zero at this point, so the success row stores zero as its error
                 // value.
-                bool updateSuccess = db.PaymentUpdate(TerminalId, Transaction, FiscalPaymentState.OK, errorCode, fpo.FiscalPayment);
+                bool updateSuccess = db.PaymentUpdate(TerminalId, Transaction, FiscalPaymentState.Success, errorCode, fpo.FiscalPayment);
                 if (!updateSuccess)
                 {
                     msg = string.Format("Платеж (Terminal={0}; Tran={1}) ошибка обновления в БД",

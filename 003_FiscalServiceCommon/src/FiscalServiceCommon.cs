@@ -274,6 +274,7 @@ namespace FiscalServiceCommon
             {
                 base.KkmError = fr.LastErrorByte;
             }
+            base.IsFinished = true;
         }
 
         public override string UserInfo =>

@@ -501,7 +501,7 @@ namespace FiscalServiceCommon
             }
 
             //Если устройство не имеет ошибок и не требует выполнения каких либо действий - возвращаем true
-            if (fp.PrinterState == PrinterStatus.OK && fp.FiscalState == FiscalStatus.OK)
+            if (fp.PrinterState == PrinterState.Ok && fp.FiscalState == FiscalState.Ok)
             {
                 return true;
             }

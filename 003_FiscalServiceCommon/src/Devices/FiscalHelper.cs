@@ -138,7 +138,7 @@ namespace FiscalServiceCommon.Devices
         public static byte[] LongToBcd(long value)
         {
             byte[] buffer = new byte[4];
-            for (int i = 3; i > 0; i--)
+            for (int i = 3; i >= 0; i--)
             {
                 int num2 = (int) (value % 100L);
                 buffer[i] = (byte) (((num2 / 10) << 4) | (num2 % 10));
