@@ -327,9 +327,11 @@ namespace FiscalServiceCommon
                         command.Parameters.AddWithValue("@dateFrom", dateFrom);
                         command.Parameters.AddWithValue("@dateTo", dateTo);
                         connection.Open();
-                        IDataReader reader = command.ExecuteReader();
-                        if (reader.Read())
-                            totalPayments = reader.IsDBNull(0) ? 0 : reader.GetInt32(0);
+                        using (IDataReader reader = command.ExecuteReader())
+                        {
+                            if (reader.Read())
+                                totalPayments = reader.IsDBNull(0) ? 0 : reader.GetInt32(0);
+                        }
                         return true;
                     }
                 }

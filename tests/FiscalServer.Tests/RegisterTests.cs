@@ -134,6 +134,7 @@ namespace FiscalServer.Tests
         [Fact]
         public void StateQueryMapsRegisterConditions()
         {
+            GetStateTask ok;
             try
             {
                 stand.Condition("paper out");
@@ -152,16 +153,17 @@ namespace FiscalServer.Tests
                 stand.Condition("empty check");
                 state = stand.Run(new GetStateTask(1));
                 Assert.Equal(new object[] { PrinterState.Ok, FiscalState.Other, 137 }, new object[] { state.PrinterState, state.FiscalState, state.KkmError });
-                CloseFreeCheckTask close = stand.Run(new CloseFreeCheckTask(1));
-                Assert.True(close.IsSuccess);
-                Assert.Equal("ЧЕК АННУЛИРОВАН", stand.Printed(0).Last(l => l.StartsWith("ЧЕК")));
+                int from = stand.PrintedCount;
+                Assert.True(stand.Run(new CloseFreeCheckTask(1)).IsSuccess);
+                stand.WaitPrinted(from, l => l == "ЧЕК АННУЛИРОВАН");
             }
             finally
             {
+                // A register in a bad state takes no payment: the state is queried again.
                 stand.Condition("paper in");
                 stand.Condition("jam cleared");
+                ok = stand.Run(new GetStateTask(1));
             }
-            GetStateTask ok = stand.Run(new GetStateTask(1));
             Assert.Equal(new object[] { PrinterState.Ok, FiscalState.Ok, 0 }, new object[] { ok.PrinterState, ok.FiscalState, ok.KkmError });
         }
 

@@ -140,10 +140,22 @@ namespace FiscalServer.Tests
             lock (printed) return printed.Skip(from).ToArray();
         }
 
+        /// <summary>
+        /// Polls a condition on what another thread writes; a read that meets a write is repeated.
+        /// </summary>
         public static void Eventually(Func<bool> condition)
         {
-            for (int i = 0; i < 200 && !condition(); i++)
-                Thread.Sleep(50);
+            for (int i = 0; i < 200; i++, Thread.Sleep(50))
+            {
+                try
+                {
+                    if (condition())
+                        return;
+                }
+                catch (InvalidOperationException)
+                {
+                }
+            }
             Assert.True(condition());
         }
 
