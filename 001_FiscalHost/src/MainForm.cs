@@ -1,6 +1,7 @@
 using System;
 using System.Drawing;
 using System.ServiceModel;
+using System.Threading;
 using System.Windows.Forms;
 using FiscalService;
 using FiscalServiceCommon;
@@ -49,14 +50,14 @@ namespace FiscalHost
         /// <summary>
         /// Шаги запуска по порядку; первый неуспешный шаг прерывает запуск.
         /// </summary>
-        private void StartService()
+        public void StartService()
         {
             startButton.Enabled = false;
             Tuple<string, Func<bool>>[] steps =
             {
                 Tuple.Create<string, Func<bool>>("Проверка локальной БД", app.CheckDataBaseEngine),
                 Tuple.Create<string, Func<bool>>("Проверка настроек", app.CheckSettings),
-                Tuple.Create<string, Func<bool>>("Проверка связи с сервером ПЦ", app.TestKitConnection),
+                Tuple.Create<string, Func<bool>>("Проверка связи с сервером ПЦ", () => WithoutSynchronizationContext(app.TestKitConnection)),
                 Tuple.Create<string, Func<bool>>("Инициализация ФР", app.InitPrinters),
                 Tuple.Create<string, Func<bool>>("Отображение ФР", () => { app.VisualizePrinters(); return true; }),
                 Tuple.Create<string, Func<bool>>("Запуск рабочих потоков", app.RunWorkThreads),
@@ -77,6 +78,25 @@ namespace FiscalHost
             stopButton.Enabled = true;
         }
 
+        /// <summary>
+        /// Mono's HTTP client may go on with a call on the synchronization context of the calling
+        /// thread, which the form's thread cannot serve while it waits for that call: the call is
+        /// made without one.
+        /// </summary>
+        public static bool WithoutSynchronizationContext(Func<bool> call)
+        {
+            SynchronizationContext context = SynchronizationContext.Current;
+            SynchronizationContext.SetSynchronizationContext(null);
+            try
+            {
+                return call();
+            }
+            finally
+            {
+                SynchronizationContext.SetSynchronizationContext(context);
+            }
+        }
+
         private bool OpenServiceHost()
         {
             try
@@ -95,7 +115,7 @@ namespace FiscalHost
             }
         }
 
-        private void StopService()
+        public void StopService()
         {
             FiscalizationService.SignalToStop();
             FiscalWorkerCore.Instance.CorrectTerminate();

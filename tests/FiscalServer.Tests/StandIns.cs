@@ -173,7 +173,7 @@ namespace FiscalServer.Tests
         {
             started = true;
             FiscalizationService.SignalToRun();
-            return new[] { App.CheckDataBaseEngine(), App.CheckSettings(), App.TestKitConnection(), App.InitPrinters(),
+            return new[] { App.CheckDataBaseEngine(), App.CheckSettings(), MainForm.WithoutSynchronizationContext(App.TestKitConnection), App.InitPrinters(),
                            App.RunWorkThreads() };
         }
 
