@@ -334,10 +334,15 @@ namespace RegisterStub
                 return;
             }
             Register register = new Register(long.Parse(args[1]), long.Parse(args[2]), long.Parse(args[3]));
-            using (FileStream input = new FileStream(args[0], FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 1))
-            using (FileStream output = new FileStream(args[0], FileMode.Open, FileAccess.Write, FileShare.ReadWrite, 1))
+            try
             {
-                register.Run(input, output);
+                using (FileStream input = new FileStream(args[0], FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 1))
+                using (FileStream output = new FileStream(args[0], FileMode.Open, FileAccess.Write, FileShare.ReadWrite, 1))
+                    register.Run(input, output);
+            }
+            catch (IOException)
+            {
+                Console.WriteLine("Register stand-in: the line is closed");
             }
         }
     }
