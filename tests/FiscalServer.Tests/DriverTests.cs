@@ -104,6 +104,25 @@ namespace FiscalServer.Tests
         }
 
         [Fact]
+        public void StatusReplyMapsToPrinterAndFiscalState()
+        {
+            Task peer = Task.Run(() =>
+            {
+                Request();
+                Reply(0x55, 155, 0x04);
+                Request();
+                Reply(0x55, 155, 0x04);
+            });
+
+            driver.GetCurrentState();
+            driver.GetCurrentFiscalState();
+            Assert.Equal(PrinterState.Other, driver.PrinterState);
+            Assert.Equal(FiscalState.NotClosedCheck, driver.FiscalState);
+            Assert.Equal(155, driver.LastErrorByte);
+            peer.Wait();
+        }
+
+        [Fact]
         public void BadChecksumOrSilenceFailsTheCall()
         {
             Task peer = Task.Run(() =>
