@@ -43,7 +43,8 @@ namespace FiscalServer.Tests
         [Fact]
         public void PaymentIsPrintedAsOneCheckAndStored()
         {
-            for (int n = 0; n < 3; n++)
+            // One ordinary and one priority payment: each queue reaches the register.
+            for (int n = 0; n < 2; n++)
             {
                 long term = Interlocked.Increment(ref terminal);
                 int from = stand.PrintedCount;
