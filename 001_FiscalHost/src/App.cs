@@ -454,6 +454,15 @@ namespace FiscalHost
                         fiscalInfo[i] = new FiscalRegisterInfo();
 
                         IFiscalPrinter fr = FiscalWorkerCore.Instance.Printers[i];
+
+                        // Для устройства без драйвера слот пуст: как ФР не на связи
+                        if (fr == null)
+                        {
+                            fiscalInfo[i].PrinterState = (int)PrinterState.Other;
+                            fiscalInfo[i].FiscalState = (int)FiscalState.Other;
+                            continue;
+                        }
+
                         fiscalInfo[i].Number = fr.Number;
 
                         // Если устройство на связи, запрашиваем состояние
@@ -542,7 +551,7 @@ namespace FiscalHost
                 {
                     foreach (IFiscalPrinter fr in FiscalWorkerCore.Instance.Printers)
                     {
-                        if (fr.IsConnected == false)
+                        if (fr == null || fr.IsConnected == false)
                             continue;
 
                         // Проверяем необходимость снятия Z-отчета

@@ -81,17 +81,21 @@ namespace FiscalServiceCommon
             if (_settings == null)
                 return;
             XmlSerializer xs = new XmlSerializer(typeof(Settings));
-            // StreamWriter truncates the file before serializing, and a failure inside the try is
-            // swallowed silently.
-            using (TextWriter tr = new StreamWriter(PATH))
+            // Serialized in memory first, so a failure leaves the file as it was; the failure is
+            // logged.
+            MemoryStream ms = new MemoryStream();
+            using (TextWriter tr = new StreamWriter(ms))
             {
                 try
                 {
                     xs.Serialize(tr, _settings);
+                    tr.Flush();
+                    File.WriteAllBytes(PATH, ms.ToArray());
                     tr.Close();
                 }
-                catch
+                catch (Exception ex)
                 {
+                    Log.AddToExceptionLog("Ошибка сохранения настроек", ex);
                 }
             }
         }

@@ -176,7 +176,7 @@ namespace FiscalServiceCommon
 
         /// <summary>
         /// Rebuilds all arrays with one slot per device. Slots for devices that yield no printer
-        /// stay null, which RunThreads and the wrapper lookups do not skip.
+        /// stay null, and RunThreads and the wrapper lookups skip them.
         /// </summary>
         public void Init(Device[] devices, bool forceInit = false)
         {
@@ -219,6 +219,7 @@ namespace FiscalServiceCommon
                     }
                     catch (Exception exc)
                     {
+                        p.IsConnected = false;
                         Log.AddToExceptionLog("Ошибка при инициалиации устройства", exc);
                     }
 
@@ -255,10 +256,15 @@ namespace FiscalServiceCommon
 
             for (int i = 0; i < count; i++)
             {
+                if (wrappers[i] == null)
+                {
+                    continue;
+                }
+
                 wrappers[i].PrinterUI.ClearMessageLog();
 
-                // Unconnected printers never get a started thread, so their tasks would wait for
-                // another worker.
+                // Unconnected printers never get a started thread, so no worker takes their
+                // service tasks.
                 if (wrappers[i].Printer.IsConnected)
                 {
                     wrappers[i].WorkThread.Start(wrappers[i]);
@@ -308,7 +314,7 @@ namespace FiscalServiceCommon
         {
             if (this.wrappers != null)
             {
-                WorkWrapper wrp = wrappers.FirstOrDefault((w => w.Number == number));
+                WorkWrapper wrp = wrappers.FirstOrDefault((w => w != null && w.Number == number));
                 
                 if(wrp!=null)
                 {
@@ -321,7 +327,7 @@ namespace FiscalServiceCommon
         {
             if (this.wrappers != null)
             {
-                WorkWrapper wrp = wrappers.FirstOrDefault((w => w.Number == number));
+                WorkWrapper wrp = wrappers.FirstOrDefault((w => w != null && w.Number == number));
 
                 if (wrp != null)
                 {
@@ -605,9 +611,8 @@ namespace FiscalServiceCommon
                     }
 
                     // Order of preference: service, then priority, then ordinary. The service
-                    // queue is taken whenever it is not empty, even if its head is meant for
-                    // another printer.
-                    if (this.QServiceTask.Count > 0)
+                    // queue is taken only when its head is meant for this printer.
+                    if (IsExistServiceTask(printer))
                     {
                         task = this.QServiceTask.Dequeue();
                     }

@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Linq;
 using System.Text;
 using System.IO;
 
@@ -17,8 +18,7 @@ namespace FiscalServiceCommon
         private static String CurrentDirectory;
 
         /// <summary>
-        /// Log folder paths come from the base directory, but the folders are created under the
-        /// current directory; these differ for a service.
+        /// Log folder paths come from the base directory, and the folders are created there.
         /// </summary>
         static Logger()
         {
@@ -31,17 +31,17 @@ namespace FiscalServiceCommon
 
             Logger.CurrentDirectory = Environment.CurrentDirectory;
 
-            if (!Directory.Exists(CurrentDirectory + "\\Logs"))
+            if (!Directory.Exists(Logger.PATH))
                 try
                 {
-                    Directory.CreateDirectory(CurrentDirectory + "\\Logs");
+                    Directory.CreateDirectory(Logger.PATH);
                 }
                 catch (Exception) { }
 
-            if (!Directory.Exists(CurrentDirectory + "\\Logs\\History"))
+            if (!Directory.Exists(Path.Combine(Logger.PATH, "History")))
                 try
                 {
-                    Directory.CreateDirectory(CurrentDirectory + "\\Logs\\History");
+                    Directory.CreateDirectory(Path.Combine(Logger.PATH, "History"));
                 }
                 catch (Exception) { }
         }
@@ -63,7 +63,7 @@ namespace FiscalServiceCommon
                                                         exception.Source,
                                                         exception.StackTrace,
                                                         exception.Message,
-                                                        exception.Data);
+                                                        String.Join("; ", exception.Data.Keys.Cast<Object>().Select(k => k + "=" + exception.Data[k])));
                     File.AppendAllText(Logger.EX_PATH, text, Encoding.Default);                   
                 }
             }).BeginInvoke(message, exception, null, null);

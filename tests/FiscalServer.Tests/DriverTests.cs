@@ -119,6 +119,7 @@ namespace FiscalServer.Tests
             Assert.Equal(PrinterState.Other, driver.PrinterState);
             Assert.Equal(FiscalState.NotClosedCheck, driver.FiscalState);
             Assert.Equal(155, driver.LastErrorByte);
+            Assert.Equal(FiscalStatus.Other, new EventArgsFiscalPayKoisk(103, "").Status);
             peer.Wait();
         }
 

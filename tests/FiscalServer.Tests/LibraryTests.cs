@@ -105,6 +105,12 @@ namespace FiscalServer.Tests
                 Assert.Equal(new DateTime(2026, 5, 6, 23, 0, 0), manager.GetDeviceByNumber(1).LastZReportDate);
                 Assert.Equal(StandIns.ServerId, manager.Settings.Credential.ServerId);
 
+                // A save that fails part way leaves the file as it was.
+                manager.GetDeviceByNumber(1).DevType = (DeviceType)5;
+                manager.SaveSettings();
+                manager.RestoreSettings();
+                Assert.Equal(DeviceType.Atol, manager.GetDeviceByNumber(1).DevType);
+
                 manager.InitEmpty();
                 Assert.Empty(manager.Settings.Fiscal.Devices);
                 Assert.Null(manager.GetDeviceByNumber(1));

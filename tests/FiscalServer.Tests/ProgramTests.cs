@@ -36,15 +36,40 @@ namespace FiscalServer.Tests
         public void StartSequencePassesAndShowsTheRegister()
         {
             stand.Stop();
-            Assert.All(stand.Start(), Assert.True);
-            stand.App.VisualizePrinters();
+            Fiscal fiscal = FiscalSettingManager.Instance.Settings.Fiscal;
+            Device[] devices = fiscal.Devices;
+            // A device of a type with no driver stands first: its empty slot is passed over.
+            fiscal.Devices = new[]
+            {
+                new Device { Number = 2, ComPort = StandIns.Port, BaudRate = 9600, DevType = DeviceType.Shtrich },
+                new Device { Number = 1, ComPort = StandIns.Port, BaudRate = 9600, DevType = DeviceType.Atol, LastZReportDate = DateTime.Now }
+            };
+            try
+            {
+                Assert.All(stand.Start(), Assert.True);
+                stand.App.VisualizePrinters();
 
-            PrinterControlUI control = (PrinterControlUI)stand.App.ParentPanel.Controls.Cast<Control>().Single();
-            Assert.Equal("PayKiosk VKP-80", control.DeviceName);
-            Assert.Equal("2.5", control.Soft);
-            Assert.Equal(StandIns.Serial.ToString(), control.SerialNumber);
-            Assert.Equal(StandIns.Eklz.ToString(), control.Eklz);
-            Assert.True(control.IsConnected && control.IsFiscal && control.IsServiceButtonEnabled);
+                PrinterControlUI control = (PrinterControlUI)stand.App.ParentPanel.Controls.Cast<Control>().Single();
+                Assert.Equal("PayKiosk VKP-80", control.DeviceName);
+                Assert.Equal("2.5", control.Soft);
+                Assert.Equal(StandIns.Serial.ToString(), control.SerialNumber);
+                Assert.Equal(StandIns.Eklz.ToString(), control.Eklz);
+                Assert.True(control.IsConnected && control.IsFiscal && control.IsServiceButtonEnabled);
+
+                // The service timer's cycle shows the register's state and pings the centre.
+                int from = stand.PrintedCount;
+                stand.App.StartServiceTimer();
+                stand.WaitPrinted(from, l => l == "  ФР #1: PayKiosk VKP-80, serial 10031003, printer state 0, fiscal state 0");
+                StandIns.Eventually(() => control.State == "OK");
+                FiscalWorkerCore.Instance.SetZReportUI(1, DateTime.Today);
+                Assert.Equal(DateTime.Today, control.LastZReportDate);
+            }
+            finally
+            {
+                stand.App.StopServiceTimer();
+                fiscal.Devices = devices;
+                stand.Stop();
+            }
         }
 
         [Fact]

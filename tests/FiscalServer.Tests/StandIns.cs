@@ -51,15 +51,17 @@ namespace FiscalServer.Tests
                 if (Directory.Exists(Path.Combine(Dir, d)))
                     Directory.Delete(Path.Combine(Dir, d), true);
             }
+            // The logger is first used from another folder, as when the program runs as a service.
+            string current = Environment.CurrentDirectory;
+            Environment.CurrentDirectory = Path.GetTempPath();
+            Logger.ArchiveLogs();
+            Environment.CurrentDirectory = current;
             File.WriteAllText(Path.Combine(Dir, "settings.xml"), string.Format(
                 "<Settings><Credential ServerId=\"{0}\" Login=\"{1}\" Password=\"{2}\" /><Fiscal>" +
                 "<Device Number=\"1\" ComPort=\"{3}\" BaudRate=\"9600\" DevType=\"1\" ZReportTime=\"00:00\" LastZReportDate=\"{4:s}\" />" +
                 "</Fiscal></Settings>", ServerId, Login, SecurityHelper.Get_MD5(ClearPassword), Port, DateTime.Today.AddDays(-1)));
 
-            string pty = Path.Combine(Dir, "register-pty");
-            Socat(Port, pty);
-            register = Start("mono", string.Format("RegisterStub.exe {0} {1} {2} {3}", pty, Serial, Inn, Eklz));
-            WaitPrinted(0, l => l.StartsWith("Register stand-in"));
+            register = StartRegister(Port, "register-pty", Serial);
             Start("mono", string.Format("PingServiceStub.exe {0} {1} {2} http://localhost:8744/FiscalPingService",
                 ServerId, Login, SecurityHelper.Get_MD5(ClearPassword)));
             WaitPrinted(0, l => l.StartsWith("Processing-centre stand-in listens"));
@@ -80,6 +82,17 @@ namespace FiscalServer.Tests
             Process p = Start("socat", string.Format("pty,raw,echo=0,link={0} pty,raw,echo=0,link={1}", a, b));
             for (int i = 0; i < 100 && !(File.Exists(a) && File.Exists(b)); i++)
                 Thread.Sleep(50);
+            return p;
+        }
+
+        /// <summary>Starts a register stand-in on a pseudo-terminal pair linked as the port.</summary>
+        public Process StartRegister(string port, string pty, long serial)
+        {
+            pty = Path.Combine(Dir, pty);
+            Socat(port, pty);
+            int from = PrintedCount;
+            Process p = Start("mono", string.Format("RegisterStub.exe {0} {1} {2} {3}", pty, serial, Inn, Eklz));
+            WaitPrinted(from, l => l.StartsWith("Register stand-in: ККМ " + serial));
             return p;
         }
 

@@ -67,7 +67,7 @@ namespace FiscalServiceCommon.Devices
 
     /// <summary>
     /// Maps device error codes to fiscal status: 0 is OK, 136 is an unclosed session, 155 is an
-    /// unclosed check. Any other code leaves the status at the enum default.
+    /// unclosed check, anything else is Other.
     /// </summary>
     public class EventArgsFiscalPayKoisk : EventArgsFiscal
     {
@@ -78,12 +78,12 @@ namespace FiscalServiceCommon.Devices
             
             if (err == 0)
                 _status = FiscalStatus.OK;
-
-            if (err == 136)
+            else if (err == 136)
                 _status = FiscalStatus.NotClosedSession;
-
-            if (err == 155)
+            else if (err == 155)
                 _status = FiscalStatus.NotClosedCheck;
+            else
+                _status = FiscalStatus.Other;
         }
        
     }
