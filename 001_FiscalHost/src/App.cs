@@ -494,7 +494,7 @@ namespace FiscalHost
                                 // Задание на закрытие неиспользуемого чека 137 ошибка
                                 // необходимо закрыть, чтобы купоны далее печатались нормально.
                                 CloseFreeCheckTask ct = new CloseFreeCheckTask(fr.Number);
-                                DisplayServiceMessage(task.UserInfo, fr.Number);
+                                DisplayServiceMessage(ct.UserInfo, fr.Number);
                                 // Выполняем задание по закрытию документа и ждем его завершения
                                 ExecuteTask(ct);
                             }
