@@ -15,8 +15,6 @@ namespace FiscalServiceCommon
         private static String WCF_SERVICE_PATH;
         private static String PAYMENT_ERROR_PATH;
 
-        private static String CurrentDirectory;
-
         /// <summary>
         /// Log folder paths come from the base directory, and the folders are created there.
         /// </summary>
@@ -28,8 +26,6 @@ namespace FiscalServiceCommon
             Logger.SERVICE_THREAD_PATH = Path.Combine(Logger.PATH, "servicethread.log");
             Logger.WCF_SERVICE_PATH = Path.Combine(Logger.PATH, "wcf.log");
             Logger.PAYMENT_ERROR_PATH = Path.Combine(Logger.PATH, "payerror.log");
-
-            Logger.CurrentDirectory = Environment.CurrentDirectory;
 
             if (!Directory.Exists(Logger.PATH))
                 try

@@ -35,18 +35,13 @@ namespace FiscalServer.Tests
         [Fact]
         public void StartSequencePassesAndShowsTheRegister()
         {
-            stand.Stop();
-            Fiscal fiscal = FiscalSettingManager.Instance.Settings.Fiscal;
-            Device[] devices = fiscal.Devices;
             // A device of a type with no driver stands first: its empty slot is passed over.
-            fiscal.Devices = new[]
+            stand.StartWith(new[]
             {
                 new Device { Number = 2, ComPort = StandIns.Port, BaudRate = 9600, DevType = DeviceType.Shtrich },
                 new Device { Number = 1, ComPort = StandIns.Port, BaudRate = 9600, DevType = DeviceType.Atol, LastZReportDate = DateTime.Now }
-            };
-            try
+            }, () =>
             {
-                Assert.All(stand.Start(), Assert.True);
                 stand.App.VisualizePrinters();
 
                 PrinterControlUI control = (PrinterControlUI)stand.App.ParentPanel.Controls.Cast<Control>().Single();
@@ -63,13 +58,7 @@ namespace FiscalServer.Tests
                 StandIns.Eventually(() => control.State == "OK");
                 FiscalWorkerCore.Instance.SetZReportUI(1, DateTime.Today);
                 Assert.Equal(DateTime.Today, control.LastZReportDate);
-            }
-            finally
-            {
-                stand.App.StopServiceTimer();
-                fiscal.Devices = devices;
-                stand.Stop();
-            }
+            });
         }
 
         [Fact]

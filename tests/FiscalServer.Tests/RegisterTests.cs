@@ -194,13 +194,9 @@ namespace FiscalServer.Tests
         public void ServiceTaskWaitsForItsOwnRegister()
         {
             stand.StartRegister("/dev/ttyUSB7", "register2-pty", 20022002);
-            Fiscal fiscal = FiscalSettingManager.Instance.Settings.Fiscal;
-            Device[] devices = fiscal.Devices;
-            fiscal.Devices = devices.Concat(new[] { new Device { Number = 2, ComPort = "/dev/ttyUSB7", BaudRate = 9600, DevType = DeviceType.Atol } }).ToArray();
-            stand.Stop();
-            try
+            Device second = new Device { Number = 2, ComPort = "/dev/ttyUSB7", BaudRate = 9600, DevType = DeviceType.Atol };
+            stand.StartWith(FiscalSettingManager.Instance.Settings.Fiscal.Devices.Concat(new[] { second }).ToArray(), () =>
             {
-                Assert.All(stand.Start(), Assert.True);
                 // Register 1 is busy while its X-report and a payment wait: register 2 takes the payment alone.
                 IFiscalPrinter first = FiscalWorkerCore.Instance.Printers[0];
                 int from = stand.PrintedCount;
@@ -214,12 +210,7 @@ namespace FiscalServer.Tests
                 Assert.True(x.IsSuccess);
                 int at = stand.WaitPrinted(from, l => l == "X-ОТЧЕТ");
                 Assert.StartsWith("ККМ " + StandIns.Serial, stand.Printed(at + 1)[0]);
-            }
-            finally
-            {
-                fiscal.Devices = devices;
-                stand.Stop();
-            }
+            });
         }
 
         [Fact]

@@ -190,6 +190,29 @@ namespace FiscalServer.Tests
                            App.RunWorkThreads() };
         }
 
+        /// <summary>
+        /// Starts again with these devices in the settings, runs the body, then stops and puts the
+        /// settings' devices back.
+        /// </summary>
+        public void StartWith(Device[] devices, Action body)
+        {
+            Fiscal fiscal = FiscalSettingManager.Instance.Settings.Fiscal;
+            Device[] saved = fiscal.Devices;
+            fiscal.Devices = devices;
+            Stop();
+            try
+            {
+                Assert.All(Start(), Assert.True);
+                body();
+            }
+            finally
+            {
+                App.StopServiceTimer();
+                fiscal.Devices = saved;
+                Stop();
+            }
+        }
+
         public void EnsureStarted()
         {
             if (!started)
