@@ -4,13 +4,13 @@
 # processing-centre stand-in with the credentials of settings.xml, then the host from its
 # output folder (under Xvfb where there is no display). The stand-ins print here; the
 # register's conditions are lines written to register-input in the host's output folder,
-# e.g. echo "paper out" > 001_FiscalHost/bin/Debug/net48/register-input
+# e.g. echo "paper out" > FiscalHost/bin/Debug/net48/register-input
 # Closing the main window, or Ctrl+C, ends the host and the stand-ins.
 set -eu
 cd "$(dirname "$0")"
 gcc -shared -fPIC -o stubs/libptymodem.so stubs/ptymodem.c -ldl
 dotnet build FiscalServer.slnx -nologo -v q
-out=001_FiscalHost/bin/Debug/net48
+out=FiscalHost/bin/Debug/net48
 trap 'pkill -P $$' EXIT
 
 rm -f /dev/ttyUSB0 "$out/register-pty" "$out/register-input"
