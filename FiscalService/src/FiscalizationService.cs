@@ -17,21 +17,21 @@ namespace FiscalService
     [CallbackBehavior(UseSynchronizationContext = false)]
     public class FiscalizationService : IFiscalService
     {
-        static private long helpValue = 0;
+        static private long stopSignal = 0;
 
         /// <summary>
         /// Сообщить сервису внутренний сигнал выхода и ожидания окончания всех задач
         /// </summary>
         static public void SignalToStop()
         {
-            Interlocked.Increment(ref helpValue);
+            Interlocked.Increment(ref stopSignal);
         }
 
         static public void SignalToRun()
         {
             // This is a plain write, unlike the interlocked increment and read used elsewhere; a
             // request that races with it may still see the old stop value.
-            helpValue = 0;
+            stopSignal = 0;
         }
 
         #region IFiscalService Members
@@ -52,8 +52,8 @@ namespace FiscalService
 
             // Any value above zero means stop. Each SignalToStop call adds one, and only
             // SignalToRun resets the value to zero.
-            long helper = Interlocked.Read(ref helpValue);
-            if (helper > 0)
+            long signal = Interlocked.Read(ref stopSignal);
+            if (signal > 0)
             {
                 // Code 100 is shared with the cancellation path, so a caller cannot tell a refusal
                 // at entry from a task cancelled in the queue.

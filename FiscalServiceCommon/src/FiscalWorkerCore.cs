@@ -47,7 +47,7 @@ namespace FiscalServiceCommon
         /// Snapshots of the queue lengths, refreshed under locker, read without it by
         /// GetPaymentsInQueue and SetTotals.
         /// </summary>
-        private int PriorytyTaskCount;
+        private int PriorityTaskCount;
         private int SimpleTaskCount;
         private int ServiceTaskCount;
 
@@ -365,7 +365,7 @@ namespace FiscalServiceCommon
                     this.QSimpleTask.Enqueue(task);
                 }
 
-                PriorytyTaskCount = QPriorityTask.Count;
+                PriorityTaskCount = QPriorityTask.Count;
                 SimpleTaskCount = QSimpleTask.Count;
                 ServiceTaskCount = QServiceTask.Count;
 
@@ -458,7 +458,7 @@ namespace FiscalServiceCommon
             }
 
             // Counters are reset outside locker once the queues are empty.
-            this.PriorytyTaskCount = 0;
+            this.PriorityTaskCount = 0;
             this.SimpleTaskCount = 0;
             this.ServiceTaskCount = 0;
 
@@ -498,7 +498,7 @@ namespace FiscalServiceCommon
         /// Payment tasks are shared, so any printer that reports OK for both printer and fiscal
         /// state may take the next one.
         /// </summary>
-        private bool CanMakePaymemt(IFiscalPrinter fp)
+        private bool CanMakePayment(IFiscalPrinter fp)
         {
             //Если в очереди заданий нет платежей - возвращаем false
             if (this.QPriorityTask.Count== 0 && this.QSimpleTask.Count == 0)
@@ -517,7 +517,7 @@ namespace FiscalServiceCommon
 
         public int GetPaymentsInQueue()
         {
-            return this.PriorytyTaskCount + this.SimpleTaskCount;
+            return this.PriorityTaskCount + this.SimpleTaskCount;
         }
 
         private void SetTotals()
@@ -526,7 +526,7 @@ namespace FiscalServiceCommon
             {
                 try
                 {
-                    this.SetTotalQueueCallback.Invoke(string.Format("{0}/{1}/{2}", PriorytyTaskCount, SimpleTaskCount, ServiceTaskCount));
+                    this.SetTotalQueueCallback.Invoke(string.Format("{0}/{1}/{2}", PriorityTaskCount, SimpleTaskCount, ServiceTaskCount));
                 }
                 catch (Exception exc)
                 {
@@ -599,7 +599,7 @@ namespace FiscalServiceCommon
                     // Waits while this printer is busy, or while no termination, payment or
                     // matching service task is pending. The loop re-checks after every wake
                     // because PulseAll wakes all workers.
-                    while (printer.IsBusy || (this.IsTerminated == false && CanMakePaymemt(printer) == false && IsExistServiceTask(printer) == false))
+                    while (printer.IsBusy || (this.IsTerminated == false && CanMakePayment(printer) == false && IsExistServiceTask(printer) == false))
                     {
                         Monitor.Wait(this.locker);
                     }
@@ -631,7 +631,7 @@ namespace FiscalServiceCommon
                         printer.IsBusy = true;
                     }
 
-                    PriorytyTaskCount = QPriorityTask.Count;
+                    PriorityTaskCount = QPriorityTask.Count;
                     SimpleTaskCount = QSimpleTask.Count;
                     ServiceTaskCount = QServiceTask.Count;
 
