@@ -9,7 +9,7 @@ namespace FiscalServiceCommon
         /// <summary>
         /// The literal is 0.0 with one decimal place. The constructor always replaces it.
         /// </summary>
-        private decimal sum = new decimal(0, 0, 0, false, 1);
+        private decimal sum = 0.0M;
         private long terminal;
         private long tran;
 
@@ -24,24 +24,24 @@ namespace FiscalServiceCommon
         public override void DoWork(IFiscalPrinter fr)
         {
             string str;
-            long lastEklz = 0L;
+            long kpkNumber = 0L;
             long eklz = 0L;
             long kpkValue = 0L;
             long inn = 0L;
             long snFN = 0L;
             long checkNumber = 0L;
             long documentNumber = 0L;
-            DateTime minValue = DateTime.MinValue;
+            DateTime checkDate = DateTime.MinValue;
             // Each step runs only if the previous one succeeded. On the first failure the device's
             // error byte is logged, tagged with the stage that failed.
             if (fr.Payment(this.sum))
             {
-                if (fr.GetLastKPK(out lastEklz))
+                if (fr.GetLastKPK(out kpkNumber))
                 {
                     // The out argument overwrites this.sum with the amount the device reports for
                     // the document, so FiscalPayment.Sum and UserInfo show the recorded amount
                     // rather than the requested one.
-                    if (fr.GetEklzDocument(lastEklz, out snFN, out inn, out eklz, out kpkValue, out minValue, out this.sum))
+                    if (fr.GetEklzDocument(kpkNumber, out snFN, out inn, out eklz, out kpkValue, out checkDate, out this.sum))
                     {
                         if (fr.GetCheckAndDocNumber(out checkNumber, out documentNumber))
                         {
@@ -87,12 +87,12 @@ namespace FiscalServiceCommon
                 // must check HasError first.
                 this.FiscalPayment = new FiscalPayment
                 {
-                    CheckDate = minValue,
+                    CheckDate = checkDate,
                     CheckNumber = checkNumber,
                     DocumentNumber = documentNumber,
                     Eklz = eklz,
                     Inn = inn,
-                    KpkNumber = lastEklz,
+                    KpkNumber = kpkNumber,
                     KpkValue = kpkValue,
                     SerialNumber = snFN,
                     Sum = this.sum
@@ -293,15 +293,15 @@ namespace FiscalServiceCommon
 
         public override void DoWork(IFiscalPrinter fr)
         {
-            long eklzNumber;
-            long fiscalNumber;
-            long eklzSum;
+            long sn;
             long inn;
-            DateTime eklzDate = DateTime.Now;
-            decimal amount = 0;
+            long eklz;
+            long kpkValue;
+            DateTime docDate = DateTime.Now;
+            decimal docSum = 0;
             // This only checks that the document for kpkNumber can be read. The values it returns
             // are discarded.
-            if (fr.GetEklzDocument(this.kpkNumber, out eklzNumber, out fiscalNumber, out eklzSum, out inn, out eklzDate, out amount))
+            if (fr.GetEklzDocument(this.kpkNumber, out sn, out inn, out eklz, out kpkValue, out docDate, out docSum))
             {
                 base.IsSuccess = true;
                 base.KkmError = 0;

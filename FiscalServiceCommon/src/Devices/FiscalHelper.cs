@@ -16,12 +16,12 @@ namespace FiscalServiceCommon.Devices
             {
                 return -1L;
             }
-            long num = 0L;
+            long result = 0L;
             for (int i = 0; i < data.Length; i++)
             {
-                num = (num * 100L) + BcdToInt(data[i]);
+                result = (result * 100L) + BcdToInt(data[i]);
             }
-            return num;
+            return result;
         }
 
         /// <summary>
@@ -33,15 +33,15 @@ namespace FiscalServiceCommon.Devices
             int length = data.Length;
             if (length < 2)
             {
-                return (decimal) -1;
+                return -1M;
             }
-            int num2 = BcdToInt(data[length - 1]);
-            int num3 = 0;
+            int hundredths = BcdToInt(data[length - 1]);
+            int integerPart = 0;
             for (int i = 0; i < (length - 1); i++)
             {
-                num3 = (num3 * 100) + BcdToInt(data[i]);
+                integerPart = (integerPart * 100) + BcdToInt(data[i]);
             }
-            return (decimal) (((double) num3) + (((double) num2) * 0.01));
+            return (decimal) (integerPart + (hundredths * 0.01));
         }
 
         /// <summary>
@@ -49,13 +49,9 @@ namespace FiscalServiceCommon.Devices
         /// </summary>
         public static int BcdToInt(byte b)
         {
-            int num = b >> 4;
-            int num2 = b & 15;
-            int num3 = 0;
-            num3 *= 10;
-            num3 += num;
-            num3 *= 10;
-            return (num3 + num2);
+            int tens = b >> 4;
+            int units = b & 15;
+            return (tens * 10) + units;
         }
 
         public static string BcdToStr(byte b) => 
@@ -72,14 +68,14 @@ namespace FiscalServiceCommon.Devices
                 throw new ArgumentOutOfRangeException("value mast be less then 100000000");
             }
             byte[] buffer = new byte[5];
-            int num = (int) ((sum - decimal.Truncate(sum)) * 100M);
+            int hundredths = (int) ((sum - decimal.Truncate(sum)) * 100M);
             int integerPart = (int) decimal.Truncate(sum);
             for (int i = 3; i >= 0; i--)
             {
                 buffer[i] = IntToBcd(integerPart % 100);
                 integerPart /= 100;
             }
-            buffer[4] = IntToBcd(num);
+            buffer[4] = IntToBcd(hundredths);
             return buffer;
         }
 
@@ -90,12 +86,12 @@ namespace FiscalServiceCommon.Devices
         public static byte[] DecimalToYarusMoney(decimal sum)
         {
             byte[] buffer = new byte[5];
-            long num = (long) (sum * 100M);
-            int num2 = 0;
-            while (num > 0L)
+            long value = (long) (sum * 100M);
+            int index = 0;
+            while (value > 0L)
             {
-                buffer[num2++] = (byte) (num & 255L);
-                num = num >> 8;
+                buffer[index++] = (byte) (value & 255L);
+                value = value >> 8;
             }
             return buffer;
         }
@@ -140,8 +136,8 @@ namespace FiscalServiceCommon.Devices
             byte[] buffer = new byte[4];
             for (int i = 3; i >= 0; i--)
             {
-                int num2 = (int) (value % 100L);
-                buffer[i] = (byte) (((num2 / 10) << 4) | (num2 % 10));
+                int twoDigits = (int) (value % 100L);
+                buffer[i] = (byte) (((twoDigits / 10) << 4) | (twoDigits % 10));
                 value = value / 100L;
             }
             return buffer;
