@@ -27,8 +27,6 @@ namespace FiscalServiceCommon.FiscalCallbackService {
         [System.Runtime.Serialization.OptionalFieldAttribute()]
         private int PaymentsTotalTodayField;
         
-        private System.ComponentModel.PropertyChangedEventHandler PropertyChangedField;
-        
         [global::System.ComponentModel.BrowsableAttribute(false)]
         public System.Runtime.Serialization.ExtensionDataObject ExtensionData {
             get {
@@ -104,33 +102,10 @@ namespace FiscalServiceCommon.FiscalCallbackService {
             }
         }
         
-        public event System.ComponentModel.PropertyChangedEventHandler PropertyChanged {
-            add {
-                System.ComponentModel.PropertyChangedEventHandler PropertyChanged;
-                PropertyChanged = this.PropertyChangedField;
-                System.ComponentModel.PropertyChangedEventHandler PropertyChanged2;
-                do  {
-                    PropertyChanged2 = PropertyChanged;
-                    System.ComponentModel.PropertyChangedEventHandler PropertyChanged3 = ((System.ComponentModel.PropertyChangedEventHandler)(System.Delegate.Combine(PropertyChanged2, value)));
-                    PropertyChanged = System.Threading.Interlocked.CompareExchange(ref this.PropertyChangedField, PropertyChanged3, PropertyChanged2);
-                }
-                    while ((PropertyChanged != PropertyChanged2));
-            }
-            remove {
-                System.ComponentModel.PropertyChangedEventHandler PropertyChanged;
-                PropertyChanged = this.PropertyChangedField;
-                System.ComponentModel.PropertyChangedEventHandler PropertyChanged2;
-                do  {
-                    PropertyChanged2 = PropertyChanged;
-                    System.ComponentModel.PropertyChangedEventHandler PropertyChanged3 = ((System.ComponentModel.PropertyChangedEventHandler)(System.Delegate.Remove(PropertyChanged2, value)));
-                    PropertyChanged = System.Threading.Interlocked.CompareExchange(ref this.PropertyChangedField, PropertyChanged3, PropertyChanged2);
-                }
-                    while ((PropertyChanged != PropertyChanged2));
-            }
-        }
+        public event System.ComponentModel.PropertyChangedEventHandler PropertyChanged;
         
         protected void RaisePropertyChanged(string propertyName) {
-            System.ComponentModel.PropertyChangedEventHandler propertyChanged = this.PropertyChangedField;
+            System.ComponentModel.PropertyChangedEventHandler propertyChanged = this.PropertyChanged;
             if ((propertyChanged != null)) {
                 propertyChanged(this, new System.ComponentModel.PropertyChangedEventArgs(propertyName));
             }
