@@ -531,7 +531,7 @@ namespace FiscalHost
 
                     msg = "Выполняется запрос пинг к серверу ПЦ";
                     SetUserInformation(msg);
-                    Log.AddToServiceThreadLog(msg); ;
+                    Log.AddToServiceThreadLog(msg);
 
                     if (ServerPinger.Ping(srvId, srvInfo, fiscalInfo))
                     {

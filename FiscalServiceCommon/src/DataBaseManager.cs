@@ -135,8 +135,6 @@ namespace FiscalServiceCommon
         /// </summary>
         private Boolean ExecuteQuery(String query)
         {
-            Boolean result = false;
-
             using (SQLiteConnection connection = new SQLiteConnection(ConnectionString))
             {
                 try
@@ -144,7 +142,7 @@ namespace FiscalServiceCommon
                     using (SQLiteCommand command = new SQLiteCommand(query, connection))
                     {
                         connection.Open();
-                        Int32 res = command.ExecuteNonQuery();
+                        command.ExecuteNonQuery();
                     }
                 }
                 catch
@@ -250,7 +248,7 @@ namespace FiscalServiceCommon
                         command.Parameters.AddWithValue("@err", err);
 
                         connection.Open();
-                        Object res = command.ExecuteNonQuery();
+                        command.ExecuteNonQuery();
                         // Returns true even when no row matched terminal and trn.
                         return true;
                     }
@@ -288,7 +286,7 @@ namespace FiscalServiceCommon
                         command.Parameters.AddWithValue("@cellsfree", free_cells);
 
                         connection.Open();
-                        Object res = command.ExecuteNonQuery();
+                        command.ExecuteNonQuery();
                         return true;
                     }
                 }

@@ -546,19 +546,19 @@ namespace FiscalServiceCommon
 
             if (action == SeviceActions.ZReport)
             {
-                serviceTask = new FiscalServiceCommon.ZReportTask(number, true, true);
+                serviceTask = new ZReportTask(number, true, true);
             }
             else if (action == SeviceActions.XReport)
             {
-                serviceTask = new FiscalServiceCommon.XReportTask(number);
+                serviceTask = new XReportTask(number);
             }
             else if(action == SeviceActions.Beep)
             {
-                serviceTask = new FiscalServiceCommon.SetBufferTask(number, true);
+                serviceTask = new SetBufferTask(number, true);
             }
             else if (action == SeviceActions.StopBeep)
             {
-                serviceTask = new FiscalServiceCommon.SetBufferTask(number, false);
+                serviceTask = new SetBufferTask(number, false);
             }
 
             // Service tasks carry the printer number, so only that printer's worker picks them up.

@@ -55,7 +55,7 @@ namespace FiscalServiceCommon
                 devType = "Штрих";
             }
             // Builds a list label such as "1. PayKiosk - COM3, 9600 бод".
-            return string.Format("{0}. {1} - {2}, {3} бод", new object[] { this.Number, devType, this.ComPort, this.BaudRate });
+            return string.Format("{0}. {1} - {2}, {3} бод", this.Number, devType, this.ComPort, this.BaudRate);
         }
 
         [XmlAttribute(AttributeName="ZReportTime")]

@@ -15,9 +15,7 @@ namespace FiscalService
             {
                 SHA1 sha = SHA1.Create();
                 ASCIIEncoding encoding = new ASCIIEncoding();
-                byte[] stream = null;
-
-                stream = encoding.GetBytes(str);
+                byte[] stream = encoding.GetBytes(str);
                 sha.ComputeHash(stream);
 
                 resulthash = Convert.ToBase64String(sha.Hash);
@@ -35,7 +33,6 @@ namespace FiscalService
         public static string Get_MD5(string input)
         {
             MD5 md5Hash = MD5.Create();
-            ASCIIEncoding encoding = new ASCIIEncoding();
 
             byte[] data = md5Hash.ComputeHash(System.Text.Encoding.Default.GetBytes(input));
 
