@@ -16,7 +16,7 @@ namespace FiscalServiceCommon
     /// </summary>
     public class FiscalWorkerCore
     {
-        private static readonly object obj = new object();
+        private static readonly object instanceLock = new object();
         private static FiscalWorkerCore m_Instance = null;
         public static FiscalWorkerCore Instance
         {
@@ -25,7 +25,7 @@ namespace FiscalServiceCommon
                 // Double-checked creation so concurrent first callers share one instance.
                 if (m_Instance == null)
                 {
-                    lock (obj)
+                    lock (instanceLock)
                     {
                         if (m_Instance == null)
                         {
