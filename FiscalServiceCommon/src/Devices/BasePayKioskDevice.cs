@@ -90,14 +90,7 @@ namespace FiscalServiceCommon.Devices
         public void GetCurrentFiscalState()
         {
             Exchange(0x45);
-            if (LastErrorByte == 0)
-                FiscalState = FiscalState.Ok;
-            else if (LastErrorByte == 136)
-                FiscalState = FiscalState.NotClosedSession;
-            else if (LastErrorByte == 155)
-                FiscalState = FiscalState.NotClosedCheck;
-            else
-                FiscalState = FiscalState.Other;
+            FiscalState = (FiscalState)new EventArgsFiscalPayKoisk(LastErrorByte, LastErrorMessage).Status;
         }
 
         public bool GetEklz(out long eklz)
